@@ -141,7 +141,7 @@ namespace data.sql.v1.Core
                 if (r.token == (String)_token)
                 {
                     Object search_item = r.search_item_value((String)_column, r.items);
-                    if (_token == null) throw new System.Exception("La columna indicada en el parametro [column] no existe.");
+                    if (search_item == null) throw new System.Exception("La columna indicada en el parametro [column] no existe.");
                     return (String)search_item;
                 }
             }

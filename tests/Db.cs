@@ -1,5 +1,6 @@
 using data.sql.v1.Core;
 using data.sql.v1.DB;
+using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
@@ -33,6 +34,12 @@ namespace tests
         public static List<DBResponse> Run(params DBRequest[] requests)
         {
             return new DataHelper { dBRequests = requests.ToList() }.Execute(new DataConfig.Server());
+        }
+
+        //Un lote escrito como lo envia el host
+        public static List<DBResponse> RunJson(string json)
+        {
+            return Run(JsonConvert.DeserializeObject<List<DBRequest>>(json).ToArray());
         }
 
         public static List<Dictionary<string, object>> Read(string table, string condition)
