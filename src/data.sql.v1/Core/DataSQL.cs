@@ -602,9 +602,9 @@ namespace data.sql.v1.Core
             //REGLAS
             DataSQL _dataRules = new DataSQL(new DataConfig.Server(""));
             //DESCUBRIR FORMATO DE PROGRAMACION
-            _getResponseQuery = _dataRules.RunQuery(SQLTransact: SQLTransactRules, SQLFormRequest: SQLFormRequest, SQLType: CommandType.Text, SQLTransaction: SQLTransaction);
+            _getResponseQuery = _dataRules.RunQuery(SQLTransact: SQLTransactRules, SQLFormRequest: SQLFormRequest, SQLType: CommandType.Text);
             //OBTENER FORMATO
-            _getFormat = _dataRules.RunQuery(SQLTransact: "select * from W_FORMATOS where CODIGO=@codigo_formato", SQLFormRequest: SQLFormRequest, SQLType: CommandType.Text, SQLTransaction: SQLTransaction);
+            _getFormat = _dataRules.RunQuery(SQLTransact: "select * from W_FORMATOS where CODIGO=@codigo_formato", SQLFormRequest: SQLFormRequest, SQLType: CommandType.Text);
             string titleFormat, bodyFormat;
 
             if (_getResponseQuery.result.rowsCount != 0 && _getFormat.result.rowsCount != 0)
