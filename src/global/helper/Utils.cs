@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace global.helper
 {
@@ -21,7 +22,9 @@ namespace global.helper
             }
             catch (TargetInvocationException ex)
             {
-                throw ex.InnerException;
+                //La excepcion del metodo llega al llamador con su propio mensaje
+                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                throw;
             }
         }
 
