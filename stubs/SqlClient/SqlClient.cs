@@ -235,6 +235,8 @@ namespace System.Data.SqlClient
     public sealed class SqlCommandBuilder
     {
         private readonly SqlDataAdapter _adapter;
+        private string _table;
+        private List<string> _columns;
 
         public SqlCommandBuilder(SqlDataAdapter adapter)
         {
@@ -243,32 +245,34 @@ namespace System.Data.SqlClient
 
         public SqlCommand GetInsertCommand()
         {
-            List<string> _columns = ReadColumns(out string _table);
+            ReadColumns();
             return new SqlCommand(string.Format("INSERT INTO {0} ({1}) VALUES ({2})", _table,
                 string.Join(", ", _columns), string.Join(", ", _columns.Select((c, i) => "@p" + (i + 1)))), null);
         }
 
         public SqlCommand GetUpdateCommand()
         {
-            List<string> _columns = ReadColumns(out string _table);
+            ReadColumns();
             return new SqlCommand(string.Format("UPDATE {0} SET {1} WHERE {2}", _table,
-                string.Join(", ", _columns.Select((c, i) => c + " = @p" + (i + 1))), Where(_columns, _columns.Count)), null);
+                string.Join(", ", _columns.Select((c, i) => c + " = @p" + (i + 1))), Where(_columns.Count)), null);
         }
 
         public SqlCommand GetDeleteCommand()
         {
-            List<string> _columns = ReadColumns(out string _table);
-            return new SqlCommand(string.Format("DELETE FROM {0} WHERE {1}", _table, Where(_columns, 0)), null);
+            ReadColumns();
+            return new SqlCommand(string.Format("DELETE FROM {0} WHERE {1}", _table, Where(0)), null);
         }
 
         //Concurrencia optimista: compara todas las columnas leidas, asi no hace falta la clave.
-        private static string Where(List<string> columns, int offset)
+        private string Where(int offset)
         {
-            return "(" + string.Join(" AND ", columns.Select((c, i) => "(" + c + " = @p" + (offset + i + 1) + ")")) + ")";
+            return "(" + string.Join(" AND ", _columns.Select((c, i) => "(" + c + " = @p" + (offset + i + 1) + ")")) + ")";
         }
 
-        private List<string> ReadColumns(out string table)
+        //Lee una sola vez la tabla y las columnas del select.
+        private void ReadColumns()
         {
+            if (_columns != null) return;
             SqlCommand _select = _adapter.SelectCommand;
             DataTable _schema = SqlDataAdapter.WithOpenConnection(_select.Connection, () =>
             {
@@ -279,8 +283,8 @@ namespace System.Data.SqlClient
                 }
             });
             DataRow _first = _schema.Rows[0];
-            table = string.Format("[{0}].[{1}]", _first["BaseSchemaName"], _first["BaseTableName"]);
-            return _schema.Rows.Cast<DataRow>().Select(r => "[" + r["BaseColumnName"] + "]").ToList();
+            _table = string.Format("[{0}].[{1}]", _first["BaseSchemaName"], _first["BaseTableName"]);
+            _columns = _schema.Rows.Cast<DataRow>().Select(r => "[" + r["BaseColumnName"] + "]").ToList();
         }
     }
 

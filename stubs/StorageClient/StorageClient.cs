@@ -11,18 +11,17 @@ namespace Microsoft.WindowsAzure
 {
     public sealed class CloudStorageAccount
     {
-        internal readonly string ConnectionString;
+        internal readonly BlobServiceClient Service;
 
-        private CloudStorageAccount(string connectionString)
+        private CloudStorageAccount(BlobServiceClient service)
         {
-            ConnectionString = connectionString;
+            Service = service;
         }
 
+        //La cadena se valida al crear el cliente de blobs
         public static CloudStorageAccount Parse(string connectionString)
         {
-            //Valida la cadena como lo hace el cliente de blobs
-            new BlobServiceClient(connectionString);
-            return new CloudStorageAccount(connectionString);
+            return new CloudStorageAccount(new BlobServiceClient(connectionString));
         }
     }
 }
@@ -33,7 +32,7 @@ namespace Microsoft.WindowsAzure.StorageClient
     {
         public static CloudBlobClient CreateCloudBlobClient(this CloudStorageAccount account)
         {
-            return new CloudBlobClient(new BlobServiceClient(account.ConnectionString));
+            return new CloudBlobClient(account.Service);
         }
     }
 
