@@ -26,7 +26,7 @@ namespace tests
         public void SavedQueryFoundByNameRunsWithItemsAsParameters()
         {
             Db.SaveScript("T_POR_CIUDAD", "select NOMBRE from T_CLIENTES where CIUDAD = '{ciudad}' order by ID", "t_clientes_por_ciudad");
-            DBResponse _response = Db.Run(Db.Request(0, "", "", ("script", "t_clientes_por_ciudad"), ("ciudad", "Lima")))[0];
+            DBResponse _response = Db.Run(Db.Request(0, "", "", ("script", "t_clientes_por_ciudad"), ("ciudad", "Lima"), ("frecuencia", "*/5 * * * *")))[0];
             Assert.Equal(new List<object> { "Ana", "Rosa" }, Names(_response));
         }
 
@@ -42,7 +42,9 @@ namespace tests
             //Sin columna de orden: ordena por la primera columna
             DBRequest _filtered = Db.Request(0, "", "", ("script", "T_TODOS"), ("pagesize", "5"), ("pagenum", "0"));
             _filtered.add_filter("CIUDAD", "im");
-            Assert.Equal(new List<object> { "Ana", "Rosa" }, Names(Db.Run(_filtered)[0]));
+            _response = Db.Run(_filtered)[0];
+            Assert.Equal(new List<object> { "Ana", "Rosa" }, Names(_response));
+            Assert.Equal(2, _response.result.rowsCount);
         }
 
         [Fact]
@@ -76,6 +78,18 @@ namespace tests
         {
             Assert.Empty(Db.Run(Db.Request(3, "T_CLIENTES", "CIUDAD = 'Lima'")));
             Assert.Equal(new[] { 2, 4 }, Db.Read("T_CLIENTES", "1 = 1").Select(r => (int)r["ID"]));
+        }
+
+        [Fact]
+        public void TableAndColumnNamesAreQuotedInEveryWriteAndRead()
+        {
+            Db.Exec("DROP TABLE IF EXISTS [T ZONAS]; CREATE TABLE [T ZONAS] (ID INT PRIMARY KEY, [NOMBRE ZONA] VARCHAR(20))");
+            Assert.Empty(Db.RunJson(@"[ { ""type"": 1, ""table"": ""dbo.T ZONAS"", ""items"": [ { ""name"": ""NOMBRE ZONA"", ""value"": ""Norte"" },
+                { ""name"": ""ID"", ""action"": { ""name"": ""GetNextId"", ""args"": [] } } ] } ]"));
+            Assert.Empty(Db.Run(Db.Request(2, "T ZONAS", "ID = 1", ("NOMBRE ZONA", "Sur"))));
+            Assert.Equal("Sur", Db.Read("[dbo].[T ZONAS]", "ID = 1").Single()["NOMBRE ZONA"]);
+            Assert.Empty(Db.Run(Db.Request(3, "T ZONAS", "ID = 1")));
+            Assert.Empty(Db.Read("T ZONAS", "1 = 1"));
         }
 
         [Fact]

@@ -325,7 +325,7 @@ namespace data.sql.v1.Core
             {
                 _programDB = _dataRules._DataSet.Tables[_getResponseQuery.token].Rows[0][SQLTransactField].ToString();
                 //ACTIVAR CODIGO JSON EN SQL
-                _programDB = "/*" + JsonConvert.SerializeObject(SQLFormRequest.items) + "*/" + "\n"
+                _programDB = "/*" + JsonConvert.SerializeObject(SQLFormRequest.items).Replace("*", "\\u002a") + "*/" + "\n"
                     + "--Usuario>> " + SQLFormRequest.UserNameSession + "\n" + "\n"
                     + _programDB;
                 //REMPLAZAR VARIABLES
@@ -357,7 +357,7 @@ namespace data.sql.v1.Core
                                 sortdatafield = _getResponseQuery.result.colsName[0];
                             }
                         }
-                        _initSQL_Paginable = "select count(0) as TotalRows from (\n" + _programDB + "\n) as TableTotalRows";
+                        _initSQL_Paginable = "select count(0) as TotalRows from (\n" + GetFilteringScript(_programDB, SQLFormRequest.filters) + "\n) as TableTotalRows";
                         _getResponseQuery = RunQuery(SQLTransact: _initSQL_Paginable, SQLFormRequest: SQLFormRequest, SQLType: CommandType.Text, SQLTransaction: SQLTransaction);
                         if (_getResponseQuery.result.rowsCount != 0)
                         {
@@ -392,7 +392,7 @@ namespace data.sql.v1.Core
                 }
                 if (_type == 2) //INSERTAR - ACTUALIZAR - ELIMINAR
                 {
-                    if (!Task) _Response = RunCommand(SQLTransact: _programDB, SQLFormRequest: SQLFormRequest);
+                    if (!Task) _Response = RunCommand(SQLTransact: _programDB, SQLFormRequest: SQLFormRequest, SQLTransaction: SQLTransaction);
                     if (Task)
                     {
                         //Incluir en tarea
@@ -430,7 +430,7 @@ namespace data.sql.v1.Core
                 }
                 else
                 {
-                    _Response = RunQuery(SQLTransact: string.Format("SELECT * FROM {0} WHERE {1}", _tableDB, _condition));
+                    _Response = RunQuery(SQLTransact: string.Format("SELECT * FROM [{0}] WHERE {1}", _tableDB.ToString().Replace("[", "").Replace("]", "").Replace(".", "].["), _condition));
                 }
             }
             return _Response;
@@ -451,9 +451,9 @@ namespace data.sql.v1.Core
                 //Query temporal: La consulta no trae datos algunos.
                 foreach (DBRequest.ItemDBRequest _item in SQLFormRequest.items)
                 {
-                    _getColsEntity.Add(_item.name);
+                    _getColsEntity.Add("[" + _item.name.Replace("]", "]]") + "]");
                 }
-                _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from " + SQLFormRequest.table;
+                _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from [" + SQLFormRequest.table.Replace("[", "").Replace("]", "").Replace(".", "].[") + "]";
                 _getSchemaDef = RunQuery(SQLTransact: _getTable, SQLFormRequest: null, SQLType: CommandType.Text, SQLScriptGen: true);
                 if (_getSchemaDef.Errors.LongCount() == 0) //b. generar SQL INSERT TABLE
                 {
@@ -508,9 +508,9 @@ namespace data.sql.v1.Core
                 //Query temporal: La consulta no trae datos algunos.
                 foreach (DBRequest.ItemDBRequest _item in SQLFormRequest.items)
                 {
-                    _getColsEntity.Add(_item.name);
+                    _getColsEntity.Add("[" + _item.name.Replace("]", "]]") + "]");
                 }
-                _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from " + SQLFormRequest.table + " where " + SQLFormRequest.condition;
+                _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from [" + SQLFormRequest.table.Replace("[", "").Replace("]", "").Replace(".", "].[") + "] where " + SQLFormRequest.condition;
                 _getSchemaDef = RunQuery(SQLTransact: _getTable, SQLFormRequest: SQLFormRequest, SQLType: CommandType.Text, SQLScriptGen: true);
                 if (_getSchemaDef.Errors.LongCount() == 0) //b. generar SQL UPDATE TABLE
                 {
@@ -562,7 +562,7 @@ namespace data.sql.v1.Core
             if (SQLFormRequest.table.Length != 0 && SQLFormRequest.condition.Length != 0)
             {
                 //A. GENERANDO SCRIPT DELETE
-                _sqlCommand = "DELETE FROM " + SQLFormRequest.table + " WHERE " + SQLFormRequest.condition;
+                _sqlCommand = "DELETE FROM [" + SQLFormRequest.table.Replace("[", "").Replace("]", "").Replace(".", "].[") + "] WHERE " + SQLFormRequest.condition;
                 //C. Ejecutar Comando
                 if (!Task) _Response = RunCommand(SQLTransact: _sqlCommand, SQLFormRequest: SQLFormRequest);
                 if (Task)
