@@ -108,6 +108,10 @@ namespace tests
                 new Dictionary<string, object> { { "CODIGO", "A1" }, { "NOMBRE", "Uno" } },
                 new Dictionary<string, object> { { "CODIGO", "A2" }, { "NOMBRE", "" } }
             }, _rows);
+
+            //Un archivo que no es libro de Excel
+            SaveFile("T_NO_EXCEL", "datos.xlsx", Content);
+            Assert.Throws<Exception>(() => DataUtils.ReadExcelFromFile("T_NO_EXCEL"));
         }
     }
 }

@@ -149,8 +149,9 @@ namespace data.sql.v1.Core
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
             return data;
         }
