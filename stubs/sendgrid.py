@@ -2,14 +2,14 @@
 """Stand-in del API de SendGrid (POST /v3/mail/send), alcanzado por HTTPS_PROXY.
 
 Proxy en 127.0.0.1:3128: responde CONNECT, habla TLS con el certificado de la CA de prueba y atiende
-la peticion como el API: 401 sin "Authorization: Bearer", 400 con {"errors": [...]} para un correo que no
+la peticion como el API: 401 sin "Authorization: Bearer" con la clave --api-key, 400 con {"errors": [...]} para un correo que no
 puede tomar, y 202 para uno valido, cuyo cuerpo JSON guarda en --dir.
 """
 import argparse, json, os, ssl, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 args = argparse.ArgumentParser()
-for name in ("--dir", "--cert", "--key"):
+for name in ("--dir", "--cert", "--key", "--api-key"):
     args.add_argument(name, required=True)
 args = args.parse_args()
 
@@ -60,8 +60,8 @@ class MailSend(BaseHTTPRequestHandler):
         body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
         if self.path != "/v3/mail/send":
             return self.answer(404)
-        if not self.headers.get("Authorization", "").startswith("Bearer "):
-            return self.answer(401, b'{"errors":[{"field":null,"message":"authorization required","help":null}]}')
+        if self.headers.get("Authorization", "") != "Bearer " + args.api_key:
+            return self.answer(401, b'{"errors":[{"field":null,"message":"The provided authorization grant is invalid, expired, or revoked","help":null}]}')
         found = problems(json.loads(body))
         if found:
             errors = [{"field": field, "message": message, "help": None} for field, message in found]

@@ -36,10 +36,8 @@ if [ ! -f "$STATE/server.pem" ]; then
     printf 'subjectAltName=DNS:localhost,DNS:api.sendgrid.com,IP:127.0.0.1\nextendedKeyUsage=serverAuth\n' > "$STATE/server.ext"
     openssl x509 -req -in "$STATE/server.csr" -CA "$STATE/ca.pem" -CAkey "$STATE/ca.key" -CAcreateserial -days 825 \
         -extfile "$STATE/server.ext" -out "$STATE/server.pem" 2>/dev/null
-    # Confianza del sistema mas la CA de prueba (SSL_CERT_FILE), y TLS 1.0 permitido (OPENSSL_CONF)
+    # Confianza del sistema mas la CA de prueba (SSL_CERT_FILE)
     cat /etc/ssl/certs/ca-certificates.crt "$STATE/ca.pem" > "$STATE/ca-bundle.pem"
-    printf 'openssl_conf = conf\n[conf]\nssl_conf = ssl\n[ssl]\nsystem_default = tls\n[tls]\nMinProtocol = TLSv1\nCipherString = DEFAULT:@SECLEVEL=0\n' \
-        > "$STATE/openssl.cnf"
 fi
 
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
@@ -53,4 +51,5 @@ start() { # puerto, comando...
 start 10000 azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$(mktemp -d)" --silent --disableTelemetry --skipApiVersionCheck
 start 25 /usr/bin/python3 stubs/smtp_receiver.py --dir "$STATE/smtp" --cert "$STATE/server.pem" --key "$STATE/server.key" \
     --user notificaciones@datasql.test --password clave-smtp-de-prueba
-start 3128 /usr/bin/python3 stubs/sendgrid.py --dir "$STATE/sendgrid" --cert "$STATE/server.pem" --key "$STATE/server.key"
+start 3128 /usr/bin/python3 stubs/sendgrid.py --dir "$STATE/sendgrid" --cert "$STATE/server.pem" --key "$STATE/server.key" \
+    --api-key SG.clave-de-prueba

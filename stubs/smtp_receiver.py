@@ -1,8 +1,8 @@
 #!/usr/bin/python3
 """Stand-in del servidor SMTP (no hay proveedor de correo en estas maquinas).
 
-Receptor en 127.0.0.1:25 hecho con aiosmtpd de Debian: STARTTLS que acepta TLS 1.0 (la biblioteca
-fija EnableSsl y SecurityProtocol = Tls), AUTH solo del usuario y clave indicados, y cada mensaje
+Receptor en 127.0.0.1:25 hecho con aiosmtpd de Debian: STARTTLS desde TLS 1.2, como un servidor actual
+(la biblioteca fija EnableSsl), AUTH solo del usuario y clave indicados, y cada mensaje
 recibido se guarda en --dir como .eml y como resumen .json (de, para, cc, asunto, html, adjuntos).
 """
 import argparse, base64, email, json, os, ssl, threading, time
@@ -16,8 +16,7 @@ for name in ("--dir", "--cert", "--key", "--user", "--password"):
 args = args.parse_args()
 
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-context.minimum_version = ssl.TLSVersion.TLSv1
-context.set_ciphers("DEFAULT:@SECLEVEL=0")
+context.minimum_version = ssl.TLSVersion.TLSv1_2
 context.load_cert_chain(args.cert, args.key)
 
 

@@ -26,10 +26,11 @@ namespace tests
             foreach (string _file in Directory.GetFiles(Path.Combine(Stubs, "smtp")).Concat(Directory.GetFiles(Path.Combine(Stubs, "sendgrid")))) File.Delete(_file);
         }
 
-        private static void UseSendGrid(bool useSendGrid)
+        private static void UseSendGrid(bool useSendGrid, string apiKey = "SG.clave-de-prueba")
         {
             Configuration _config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             _config.AppSettings.Settings["useSengrid"].Value = useSendGrid.ToString();
+            _config.AppSettings.Settings["apiSengrid"].Value = apiKey;
             _config.Save();
             ConfigurationManager.RefreshSection("appSettings");
         }
@@ -76,6 +77,8 @@ namespace tests
         {
             UseSendGrid(true);
             Assert.Contains("personalizations", Db.Run(Email(email: "")).Single().Errors.Single());
+            UseSendGrid(true, "SG.clave-revocada");
+            Assert.Contains("authorization grant is invalid", Db.Run(Email()).Single().Errors.Single());
         }
 
         [Fact]

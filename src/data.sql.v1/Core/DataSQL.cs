@@ -687,7 +687,7 @@ namespace data.sql.v1.Core
                         bodyFormat = HttpUtility.HtmlDecode(_body.DocumentNode.OuterHtml);
 
                         //ESTABLECER PROTOCOLO DE TRABAJO SENDGRID
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                         //PROCESANDO
                         try
                         {
@@ -804,7 +804,7 @@ namespace data.sql.v1.Core
                                 }
                                 //ENVIAR
                                 var _response = _sendGridClient.SendEmailAsync(_sendGridMessage).Result;
-                                if (_response.StatusCode.Equals(HttpStatusCode.BadRequest))
+                                if (!_response.IsSuccessStatusCode)
                                 {
                                     //ENVIAR ERROR
                                     string _responseContent = _response.Body.ReadAsStringAsync().Result;
