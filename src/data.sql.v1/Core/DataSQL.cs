@@ -430,7 +430,7 @@ namespace data.sql.v1.Core
                 }
                 else
                 {
-                    _Response = RunQuery(SQLTransact: string.Format("SELECT * FROM [{0}] WHERE {1}", _tableDB.ToString().Replace("[", "").Replace("]", "").Replace(".", "].["), _condition));
+                    _Response = RunQuery(SQLTransact: string.Format("SELECT * FROM {0} WHERE {1}", GetQuotedTable(_tableDB.ToString()), _condition));
                 }
             }
             return _Response;
@@ -453,7 +453,7 @@ namespace data.sql.v1.Core
                 {
                     _getColsEntity.Add("[" + _item.name.Replace("]", "]]") + "]");
                 }
-                _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from [" + SQLFormRequest.table.Replace("[", "").Replace("]", "").Replace(".", "].[") + "]";
+                _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from " + GetQuotedTable(SQLFormRequest.table);
                 _getSchemaDef = RunQuery(SQLTransact: _getTable, SQLFormRequest: null, SQLType: CommandType.Text, SQLScriptGen: true);
                 if (_getSchemaDef.Errors.LongCount() == 0) //b. generar SQL INSERT TABLE
                 {
@@ -510,7 +510,7 @@ namespace data.sql.v1.Core
                 {
                     _getColsEntity.Add("[" + _item.name.Replace("]", "]]") + "]");
                 }
-                _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from [" + SQLFormRequest.table.Replace("[", "").Replace("]", "").Replace(".", "].[") + "] where " + SQLFormRequest.condition;
+                _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from " + GetQuotedTable(SQLFormRequest.table) + " where " + SQLFormRequest.condition;
                 _getSchemaDef = RunQuery(SQLTransact: _getTable, SQLFormRequest: SQLFormRequest, SQLType: CommandType.Text, SQLScriptGen: true);
                 if (_getSchemaDef.Errors.LongCount() == 0) //b. generar SQL UPDATE TABLE
                 {
@@ -562,7 +562,7 @@ namespace data.sql.v1.Core
             if (SQLFormRequest.table.Length != 0 && SQLFormRequest.condition.Length != 0)
             {
                 //A. GENERANDO SCRIPT DELETE
-                _sqlCommand = "DELETE FROM [" + SQLFormRequest.table.Replace("[", "").Replace("]", "").Replace(".", "].[") + "] WHERE " + SQLFormRequest.condition;
+                _sqlCommand = "DELETE FROM " + GetQuotedTable(SQLFormRequest.table) + " WHERE " + SQLFormRequest.condition;
                 //C. Ejecutar Comando
                 if (!Task) _Response = RunCommand(SQLTransact: _sqlCommand, SQLFormRequest: SQLFormRequest);
                 if (Task)
@@ -899,6 +899,12 @@ namespace data.sql.v1.Core
                 _finalSQLScript = SQLScriptTransact;
             }
             return _finalSQLScript;
+        }
+
+        //[esquema].[tabla] de un nombre como dbo.TABLA o [dbo].[TABLA]
+        public static string GetQuotedTable(string SQLTable)
+        {
+            return "[" + SQLTable.Replace("[", "").Replace("]", "").Replace(".", "].[") + "]";
         }
 
         public string MasiveSaveData(string NameOfTable, List<Dictionary<string, object>> DataToSave, Dictionary<string, Type> ColumnsType = null)
