@@ -910,24 +910,24 @@ namespace data.sql.v1.Core
         public string MasiveSaveData(string NameOfTable, List<Dictionary<string, object>> DataToSave, Dictionary<string, Type> ColumnsType = null)
         {
             DataTable _tableTemp = new DataTable();
-            foreach (var item1 in DataToSave[0].Keys)
+            foreach (var _columnName in DataToSave[0].Keys)
             {
                 Type _typeCol = typeof(string);
                 if (ColumnsType != null)
                 {
-                    if (ColumnsType.Keys.Contains(item1))
+                    if (ColumnsType.Keys.Contains(_columnName))
                     {
-                        _typeCol = ColumnsType[item1];
+                        _typeCol = ColumnsType[_columnName];
                     }
                 }
-                _tableTemp.Columns.Add(item1, _typeCol);
+                _tableTemp.Columns.Add(_columnName, _typeCol);
             }
-            foreach (var item2 in DataToSave)
+            foreach (var _rowData in DataToSave)
             {
                 DataRow _rowTemp = _tableTemp.NewRow();
-                foreach (var item3 in item2)
+                foreach (var _cell in _rowData)
                 {
-                    _rowTemp[item3.Key] = item3.Value;
+                    _rowTemp[_cell.Key] = _cell.Value;
                 }
                 _tableTemp.Rows.Add(_rowTemp);
             }
