@@ -90,7 +90,7 @@ namespace data.sql.v1.Core
                     var storageAccount = CloudStorageAccount.Parse(connString);
                     MemoryStream ms = new MemoryStream();
                     fileInfo.blobUrl = dbPrResponse.result.rows[0]["URL_BLOB"].ToString();
-                    var blobClient = CloudStorageAccountStorageClientExtensions.CreateCloudBlobClient(storageAccount);
+                    var blobClient = storageAccount.CreateCloudBlobClient();
                     var blob = new CloudBlob(fileInfo.blobUrl, blobClient);
                     var requestOptions = new BlobRequestOptions { Timeout = TimeSpan.FromMinutes(5) };
                     blob.DownloadToStream(ms, requestOptions);
