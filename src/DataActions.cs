@@ -10,7 +10,7 @@ namespace data.sql.v1.Core
     {
         public static Object GetNumberCorrelative(List<DBRequest> SQLForm, DBRequest SQLFormRequest, DBRequest.ItemDBRequest SQLFormRequestItem, DataSQL SQLObject)
         {
-            String script = String.Empty;
+            String resultado = String.Empty;
             DataHelper Req = new DataHelper();            
             DBRequest q = new DBRequest();
             DataConfig.Server ds = new DataConfig.Server();
@@ -31,7 +31,7 @@ namespace data.sql.v1.Core
 
             if (re[0].result.rowsCount > 0)
             {
-                script = re[0].result.rows[0]["NUMERO"].ToString();
+                resultado = re[0].result.rows[0]["NUMERO"].ToString();
             }
             else
             {
@@ -40,7 +40,7 @@ namespace data.sql.v1.Core
 
 
 
-            return script;
+            return resultado;
         }
 
         public static Object GetNextId(List<DBRequest> SQLForm, DBRequest SQLFormRequest, DBRequest.ItemDBRequest SQLFormRequestItem, DataSQL SQLObject)
@@ -218,7 +218,7 @@ namespace data.sql.v1.Core
 
 
 
-            return (String)resultado;
+            return resultado;
         }
     }
 }
