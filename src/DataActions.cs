@@ -47,7 +47,7 @@ namespace data.sql.v1.Core
         {
             Object max_length = SQLFormRequest.search_item_value("max_length", SQLFormRequestItem.action.args);
             Object _columns = SQLFormRequest.search_item_value("columns", SQLFormRequestItem.action.args);
-            String script = String.Format("SELECT ISNULL(MAX(CAST([{0}] AS INT)),0)+1 as NUMERO from {1} WITH (NOLOCK)", SQLFormRequestItem.originalName.Replace("]", "]]"), DataSQL.GetQuotedTable(SQLFormRequest.table));
+            String script = String.Format("SELECT ISNULL(MAX(CAST({0} AS INT)),0)+1 as NUMERO from {1} WITH (NOLOCK)", DataSQL.GetQuotedColumn(SQLFormRequestItem.originalName), DataSQL.GetQuotedTable(SQLFormRequest.table));
             Object obj = new Object();
 
             DataConfig.Server ds = SQLObject.ConfigServer;

@@ -451,7 +451,7 @@ namespace data.sql.v1.Core
                 //Query temporal: La consulta no trae datos algunos.
                 foreach (DBRequest.ItemDBRequest _item in SQLFormRequest.items)
                 {
-                    _getColsEntity.Add("[" + _item.name.Replace("]", "]]") + "]");
+                    _getColsEntity.Add(GetQuotedColumn(_item.name));
                 }
                 _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from " + GetQuotedTable(SQLFormRequest.table);
                 _getSchemaDef = RunQuery(SQLTransact: _getTable, SQLFormRequest: null, SQLType: CommandType.Text, SQLScriptGen: true);
@@ -508,7 +508,7 @@ namespace data.sql.v1.Core
                 //Query temporal: La consulta no trae datos algunos.
                 foreach (DBRequest.ItemDBRequest _item in SQLFormRequest.items)
                 {
-                    _getColsEntity.Add("[" + _item.name.Replace("]", "]]") + "]");
+                    _getColsEntity.Add(GetQuotedColumn(_item.name));
                 }
                 _getTable = "select top 0 " + string.Join(",", _getColsEntity) + " from " + GetQuotedTable(SQLFormRequest.table) + " where " + SQLFormRequest.condition;
                 _getSchemaDef = RunQuery(SQLTransact: _getTable, SQLFormRequest: SQLFormRequest, SQLType: CommandType.Text, SQLScriptGen: true);
@@ -861,7 +861,7 @@ namespace data.sql.v1.Core
             foreach (string item in _names_cols)
             {
                 if (_order_columns_method.Length != 0) _order_columns_method += ",";
-                _order_columns_method += "[" + item.Replace("]", "]]") + "] " + (_method_cols[indexCol].Trim().ToLower() == "desc" ? "desc" : "asc");
+                _order_columns_method += GetQuotedColumn(item) + " " + (_method_cols[indexCol].Trim().ToLower() == "desc" ? "desc" : "asc");
                 indexCol++;
             }
 
@@ -883,7 +883,7 @@ namespace data.sql.v1.Core
                 foreach (DBRequest.ItemDBFilter filter in SQLScriptFilters)
                 {
                     if (_defineFilter.Length != 0) _defineFilter += " AND ";
-                    _defineFilter += "[" + (filter.name?.ToString() ?? "").Replace("]", "]]") + "] like '%" + (filter.value?.ToString() ?? "").Replace("'", "''") + "%'";
+                    _defineFilter += GetQuotedColumn(filter.name?.ToString() ?? "") + " like '%" + (filter.value?.ToString() ?? "").Replace("'", "''") + "%'";
                 }
                 if (SQLScriptFilters.Count != 0) //Si existe filtration.
                 {
@@ -905,6 +905,12 @@ namespace data.sql.v1.Core
         public static string GetQuotedTable(string SQLTable)
         {
             return "[" + SQLTable.Replace("[", "").Replace("]", "").Replace(".", "].[") + "]";
+        }
+
+        //[columna] con sus ] duplicados
+        public static string GetQuotedColumn(string SQLColumn)
+        {
+            return "[" + SQLColumn.Replace("]", "]]") + "]";
         }
 
         public string MasiveSaveData(string NameOfTable, List<Dictionary<string, object>> DataToSave, Dictionary<string, Type> ColumnsType = null)
